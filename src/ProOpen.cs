@@ -98,6 +98,7 @@ namespace IOModules
                 // try all possible baud rates until we get a response
                 foreach (int baudRate in BaudRates)
                 {   
+                    port.BaudRate = baudRate;
                     Logger.Trace("ProOpen Trying " + port.PortName + ", " + baudRate);
 
                     try
