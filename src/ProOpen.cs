@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
 using System.Threading.Tasks;
 using NLog;
@@ -86,9 +87,16 @@ namespace IOModules
                 port.NewLine = EolChar;
                 port.ReadTimeout = Timeout;
 
-                // Open throws if the port is busy or missing, and that exception leaves the
-                // constructor, so no later port is tried.
-                port.Open();
+                // A port that is busy or missing can't be opened and is passed over, so the later
+                // ports are still tried.
+                try
+                {
+                    port.Open();
+                }
+                catch (Exception ex) when (ex is UnauthorizedAccessException || ex is System.IO.IOException)
+                {
+                    continue;
+                }
 
                 // Stale bytes are cleared so that the first ReadLine sees only the reply to the
                 // hello command.
@@ -367,9 +375,8 @@ namespace IOModules
             if (resp == NotAcknowledge)
                 throw new System.IO.IOException("ProOpen GetInput Fail, unexpected response");
 
-            // Parsing uses the current culture, so the decimal separator must match what the
-            // controller sends.
-            return Convert.ToDouble(resp);
+            // The controller sends a dot as decimal separator, whatever the current culture.
+            return Convert.ToDouble(resp, CultureInfo.InvariantCulture);
         }
 
         private void SetPressureSensorCalInternal(double[] coeffs)
@@ -387,7 +394,7 @@ namespace IOModules
             {
                 // Every coefficient is followed by a comma, trailing one included. Example: {1.5,
                 // 0.2} gives "PRESSURECAL1.5,0.2,". An empty array sends just "PRESSURECAL".
-                msg += coeff.ToString() + ",";
+                msg += coeff.ToString(CultureInfo.InvariantCulture) + ",";
             }
             string resp = "";
 
@@ -412,9 +419,9 @@ namespace IOModules
 
         private void SetPressureSensorTripInternal(double pressure)
         {
-            // The pressure is formatted with the current culture. Example: 12.5 gives
-            // "MAXPRESSURE12.5".
-            string msg = setTriggerPressureCommand + pressure.ToString();
+            // The pressure is formatted with a dot, whatever the current culture. Example: 12.5
+            // gives "MAXPRESSURE12.5".
+            string msg = setTriggerPressureCommand + pressure.ToString(CultureInfo.InvariantCulture);
 
             string resp = "";
 
